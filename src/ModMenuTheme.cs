@@ -113,5 +113,82 @@ namespace PrisaDex.ModMenu
             button.onClick.AddListener(() => clicked());
             return button;
         }
+
+        // A box whose image shows a small shape tinted with the colour, as a button with the
+        // Control tints. It returns the Selectable so the caller can chain its navigation.
+        internal static Selectable Icon(Transform parent, Sprite shape, float left, float bottom, float right, float top, Color color, Action clicked)
+        {
+            RectTransform rt = Box(parent, shape.name, left, bottom, right, top, color);
+            Image image = rt.GetComponent<Image>();
+            image.sprite = shape;
+
+            Button button = rt.gameObject.AddComponent<Button>();
+            button.targetGraphic = image;
+            ColorBlock colors = button.colors;
+            colors.normalColor = Color.white;
+            colors.highlightedColor = new Color(1f, 0.86f, 0.62f);
+            colors.pressedColor = new Color(0.8f, 0.59f, 0.32f);
+            colors.selectedColor = new Color(1f, 0.9f, 0.7f);
+            button.colors = colors;
+            button.onClick.AddListener(() => clicked());
+            return button;
+        }
+
+        // The stop shape: a filled square.
+        internal static Sprite Square()
+        {
+            if (square == null)
+            {
+                square = Shape("Square", (x, y) => x >= 3 && x <= 12 && y >= 3 && y <= 12);
+            }
+
+            return square;
+        }
+
+        // The play shape: a triangle pointing right.
+        internal static Sprite Triangle()
+        {
+            if (triangle == null)
+            {
+                triangle = Shape("Triangle", (x, y) => x >= 3 && Math.Abs(y - 7.5f) <= (13 - x) * 0.5f);
+            }
+
+            return triangle;
+        }
+
+        // The remove shape: a diagonal cross.
+        internal static Sprite Cross()
+        {
+            if (cross == null)
+            {
+                cross = Shape("Cross", (x, y) => x >= 2 && x <= 13 && (Math.Abs(x - y) <= 1 || Math.Abs(x + y - 15) <= 1));
+            }
+
+            return cross;
+        }
+
+        private static Sprite square;
+        private static Sprite triangle;
+        private static Sprite cross;
+
+        /// <summary>
+        /// Draws a 16-pixel white shape on a clear ground once; the Image's colour tints it.
+        /// </summary>
+        private static Sprite Shape(string name, Func<int, int, bool> inside)
+        {
+            Texture2D texture = new Texture2D(16, 16);
+            for (int y = 0; y < 16; y++)
+            {
+                for (int x = 0; x < 16; x++)
+                {
+                    texture.SetPixel(x, y, inside(x, y) ? Color.white : new Color(1f, 1f, 1f, 0f));
+                }
+            }
+
+            texture.Apply();
+            Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f));
+            sprite.name = name;
+            return sprite;
+        }
     }
 }
