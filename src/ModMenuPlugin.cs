@@ -186,13 +186,15 @@ public sealed class ModMenuPlugin : BaseUnityPlugin
         // once per frame keeps it from toggling twice.
         lastPollFrame = Time.frameCount;
 
+        // F10 opens the page and, while it is open, closes it.
+        if (HotkeyPressed())
+        {
+            ToggleFromHotkey();
+            return;
+        }
+
         if (screen == null)
         {
-            if (HotkeyPressed())
-            {
-                ToggleFromHotkey();
-            }
-
             return;
         }
 
