@@ -29,7 +29,6 @@ namespace PrisaDex.ModMenu.Example
             }
 
             SampleMod.Register();
-            Engine.RunFrame();
             string line;
             while ((line = Console.ReadLine()) != null)
             {
