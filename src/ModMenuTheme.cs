@@ -97,14 +97,7 @@ namespace PrisaDex.ModMenu
             // Box only adds an Image when a colour is given. ButtonFill is passed, so this always
             // finds one for the button to tint.
             button.targetGraphic = rt.GetComponent<Image>();
-            ColorBlock colors = button.colors;
-            // The ColorBlock tints multiply the Image colour. White therefore leaves ButtonFill as
-            // it is, and the warmer tints shift it when highlighted or pressed.
-            colors.normalColor = Color.white;
-            colors.highlightedColor = new Color(1f, 0.86f, 0.62f);
-            colors.pressedColor = new Color(0.8f, 0.59f, 0.32f);
-            colors.selectedColor = new Color(1f, 0.9f, 0.7f);
-            button.colors = colors;
+            Tint(button);
 
             // The caption is inset 5% on each side so the text does not touch the outline.
             Caption(rt, label, 0.05f, 0f, 0.95f, 1f, 15, Gold, FontStyles.Normal, TextAlignmentOptions.Center);
@@ -124,14 +117,22 @@ namespace PrisaDex.ModMenu
 
             Button button = rt.gameObject.AddComponent<Button>();
             button.targetGraphic = image;
+            Tint(button);
+            button.onClick.AddListener(() => clicked());
+            return button;
+        }
+
+        // The tints that Control and Icon share.
+        private static void Tint(Button button)
+        {
             ColorBlock colors = button.colors;
+            // The ColorBlock tints multiply the Image colour. White therefore leaves ButtonFill as
+            // it is, and the warmer tints shift it when highlighted or pressed.
             colors.normalColor = Color.white;
             colors.highlightedColor = new Color(1f, 0.86f, 0.62f);
             colors.pressedColor = new Color(0.8f, 0.59f, 0.32f);
             colors.selectedColor = new Color(1f, 0.9f, 0.7f);
             button.colors = colors;
-            button.onClick.AddListener(() => clicked());
-            return button;
         }
 
         // The stop shape: a filled square.
