@@ -478,11 +478,6 @@ namespace UnityEngine
             pixels[(y * width) + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            return pixels[(y * width) + x];
-        }
-
         public void Apply()
         {
         }
@@ -824,11 +819,6 @@ namespace UnityEngine
         public static Color white
         {
             get { return new Color(1f, 1f, 1f, 1f); }
-        }
-
-        public override string ToString()
-        {
-            return "RGBA(" + r.ToString("0.000") + ", " + g.ToString("0.000") + ", " + b.ToString("0.000") + ", " + a.ToString("0.000") + ")";
         }
     }
 
