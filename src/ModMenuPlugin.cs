@@ -482,9 +482,10 @@ public sealed class ModMenuPlugin : BaseUnityPlugin
                 }
 
                 button.interactable = true;
-                // The clone carries the options button's persistent listeners, so they are cleared
-                // to keep a click from also opening the options page.
-                button.onClick.RemoveAllListeners();
+                // The clone carries the options button's persistent listeners, which
+                // RemoveAllListeners leaves in place, so the clone gets an empty event of its own to
+                // keep a click from also opening the options page.
+                button.onClick = new Button.ButtonClickedEvent();
                 button.onClick.AddListener(OpenScreen);
                 // Puts the new row directly below the options button in the layout.
                 clone.transform.SetSiblingIndex(options.transform.GetSiblingIndex() + 1);

@@ -69,7 +69,7 @@ namespace Tableflip
             Button options = MenuButton(column.transform, "Options", 1);
             MenuButton(column.transform, "Save & Quit", 2);
             resume.onClick.AddListener(pause.OnMenuButton);
-            options.onClick.AddListener(() => Console.WriteLine("[game] Options page"));
+            options.onClick.AddPersistentListener(() => Console.WriteLine("[game] Options page"));
         }
 
         // A play scene without a pause screen: the HUD's overlay canvas, the cursor locked and hidden.

@@ -12,9 +12,18 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
+    // Persistent calls are the ones wired in the editor: Instantiate copies them and
+    // RemoveAllListeners leaves them. Listeners added at run time are neither copied nor kept.
     public class UnityEvent
     {
+        private readonly List<UnityAction> persistent = new List<UnityAction>();
         private readonly List<UnityAction> listeners = new List<UnityAction>();
+
+        // The editor's wiring, for the scenes the game's stand-in builds.
+        internal void AddPersistentListener(UnityAction call)
+        {
+            persistent.Add(call);
+        }
 
         public void AddListener(UnityAction call)
         {
@@ -28,7 +37,7 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
-            foreach (UnityAction call in listeners.ToArray())
+            foreach (UnityAction call in persistent.Concat(listeners).ToArray())
             {
                 call();
             }
@@ -37,7 +46,7 @@ namespace UnityEngine.Events
         internal UnityEvent Copy()
         {
             var copy = (UnityEvent)Activator.CreateInstance(GetType());
-            copy.listeners.AddRange(listeners);
+            copy.persistent.AddRange(persistent);
             return copy;
         }
     }
@@ -261,7 +270,7 @@ namespace UnityEngine.UI
         {
         }
 
-        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
         public void OnPointerClick(PointerEventData eventData)
         {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Cleverous.Prodigy.Input;
 using HarmonyLib;
@@ -66,7 +67,12 @@ public sealed class PluginTests : GameTest
     public void TheRowOpensThePageOnThePauseCanvasWhichTheMenuButtonOrHidingThePauseScreenCloses()
     {
         GameScene.LoadPause();
+        TextWriter console = System.Console.Out;
+        var printed = new StringWriter();
+        System.Console.SetOut(printed);
         Play.Do("menu", "click Mod Settings");
+        System.Console.SetOut(console);
+        Assert.DoesNotContain("[game] Options page", printed.ToString());
         Assert.Equal("Canvas", Page().parent.name);
         Assert.True(ModMenuApi.IsInputBlocked);
 
