@@ -157,6 +157,10 @@ namespace PrisaDex.ModMenu
 
         private void BuildRows()
         {
+            // A rebuild of the same page keeps the selection at the same place in the control
+            // order, so a gamepad can press the same arrow again. A new page starts at the first.
+            GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+            int keep = resetScroll ? 0 : Math.Max(0, order.FindIndex(s => s.gameObject == selected));
             // Walk children backwards so removing one never shifts the index of those still to
             // visit. Destroy only takes effect at the end of the frame, so each stale row is
             // deactivated first to keep it from drawing or taking input for the rest of this
@@ -219,11 +223,11 @@ namespace PrisaDex.ModMenu
                 BuildPreviewPane(open);
             }
             ChainNavigation();
-            // The first control is selected so keyboard and gamepad input have a focus right after
-            // every rebuild. A rebuild therefore also moves the selection back to the top.
+            // A control is selected so keyboard and gamepad input have a focus right after every
+            // rebuild.
             if (order.Count > 0 && EventSystem.current != null)
             {
-                EventSystem.current.SetSelectedGameObject(order[0].gameObject);
+                EventSystem.current.SetSelectedGameObject(order[Math.Min(keep, order.Count - 1)].gameObject);
             }
         }
 

@@ -134,6 +134,10 @@ namespace PrisaDex.ModMenu
 
         private void BuildRows()
         {
+            // A rebuild of the same view keeps the selection at the same place in the control
+            // order, so a gamepad can press the same arrow again. A new view starts at the first.
+            var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+            int keep = resetScroll ? 0 : System.Math.Max(0, order.FindIndex(s => s.gameObject == selected));
             for (int i = rows.childCount - 1; i >= 0; i--)
             {
                 var child = rows.GetChild(i).gameObject;
@@ -190,9 +194,9 @@ namespace PrisaDex.ModMenu
             if (hasPreview) BuildPreviewPane(open);
 
             ChainNavigation();
-            // Every rebuild selects the first control so keyboard and gamepad input has a target.
+            // Every rebuild selects a control so keyboard and gamepad input has a target.
             if (order.Count > 0 && EventSystem.current != null)
-                EventSystem.current.SetSelectedGameObject(order[0].gameObject);
+                EventSystem.current.SetSelectedGameObject(order[System.Math.Min(keep, order.Count - 1)].gameObject);
         }
 
         private float BuildModules(float offset)

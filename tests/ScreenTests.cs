@@ -123,6 +123,10 @@ public sealed class ScreenTests : GameTest
         hints = false;
         Engine.RunFrame();
         Play.Find("Off", "Hints");
+
+        // A gamepad presses Volume's "<" twice: the rebuild keeps the arrow selected.
+        Play.Do("down", "down", "down", "down", "submit", "submit");
+        Assert.Equal(0.15f, volume, 4);
     }
 
     [Fact]
