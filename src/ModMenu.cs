@@ -1080,6 +1080,7 @@ namespace PrisaDex.ModMenu
         /// </summary>
         internal static bool Editing { get; private set; }
 
+        static ModMenuHexField? active;
         string buffer = string.Empty;
         TextMeshProUGUI? caption;
         Func<string>? read;
@@ -1119,6 +1120,15 @@ namespace PrisaDex.ModMenu
             // Editing starts from the current code. Pressing Enter straight away commits the
             // colour unchanged.
             buffer = read != null ? read() : "#FFFFFF";
+            // Only one field edits at a time. Opening this one cancels another that is still
+            // open, so one Enter cannot commit both, and the shared flag stays true until the
+            // field that is open now finishes.
+            if (active != null && active != this && active.editing)
+            {
+                active.Cancel();
+            }
+
+            active = this;
             editing = true;
             Editing = true;
             Keyboard? keyboard = Keyboard.current;

@@ -12,6 +12,7 @@ namespace PrisaDex.ModMenu
     {
         internal static bool Editing { get; private set; }
 
+        private static ModMenuHexField active;
         private string buffer = string.Empty;
         private TextMeshProUGUI caption;
         private Func<string> read;
@@ -47,9 +48,13 @@ namespace PrisaDex.ModMenu
             // Open on the current value, the way every other text field in a settings page
             // behaves; an empty caret invites the first key and punishes the second.
             buffer = read != null ? read() : "#FFFFFF";
+            // Only one field edits at a time: opening this one cancels another that is still open,
+            // so one Enter cannot commit both.
+            if (active != null && active != this && active.editing) active.Cancel();
+            active = this;
             editing = true;
             // The static flag lets the rest of the menu know a hex caret is open. It is shared by
-            // every field, so closing any one of them clears it.
+            // every field, so closing the one open field clears it.
             Editing = true;
             Keyboard keyboard = Keyboard.current;
             // Typed characters arrive through onTextInput rather than key polling, so layout and

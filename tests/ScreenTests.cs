@@ -133,7 +133,8 @@ public sealed class ScreenTests : GameTest
     public void TheHexFieldTakesTypedAndPastedCodesAndTheChannelsHaveSliders()
     {
         Color tint = new Color(1f, 0f, 0.2f);
-        Mod().RegisterColor("tint", "Tint", () => tint, v => tint = v);
+        ModModule module = Mod();
+        module.RegisterColor("tint", "Tint", () => tint, v => tint = v);
         Open("Mod");
 
         Play.Click("#FF0033");
@@ -164,6 +165,15 @@ public sealed class ScreenTests : GameTest
         Play.Drag("Blue", 0.25f);
         Assert.Equal(new Color(1f, 250f / 255f, 64f / 255f), tint);
         Assert.True(Play.Shows("Green", "250"));
+
+        // Opening a second field cancels the first, so one Enter sets only the second colour.
+        Color shade = Color.white;
+        module.RegisterColor("shade", "Shade", () => shade, v => shade = v);
+        Play.Do("wait 0.3");
+        Play.Click("#FFFA40");
+        Play.Click("#FFFFFF");
+        Play.Do("type #123", "enter");
+        Assert.Equal((new Color(1f, 250f / 255f, 64f / 255f), new Color(0x11 / 255f, 0x22 / 255f, 0x33 / 255f)), (tint, shade));
     }
 
     [Fact]
