@@ -45,7 +45,6 @@ namespace PrisaDex.ModMenu
         /// </summary>
         internal static ModMenuScreen Create(Transform canvas)
         {
-            // FindFont compares against this exact name to skip the menu's own labels.
             GameObject host = new GameObject("FATE Mod Menu", typeof(RectTransform));
             RectTransform root = (RectTransform)host.transform;
             root.SetParent(canvas, false);
@@ -192,7 +191,8 @@ namespace PrisaDex.ModMenu
                 rows.anchoredPosition = Vector2.zero;
             }
             float offset = 6f;
-            int count = 0;
+            // The module list counts the shown settings of every live module.
+            int count = detail ? 0 : ModMenuApi.Registered.Where(m => !m.Disposed).Sum(m => m.Settings.Count(s => !s.Removed));
             if (!detail)
             {
                 offset = BuildModules(offset);
@@ -655,14 +655,13 @@ namespace PrisaDex.ModMenu
 
         private static TMP_FontAsset FindFont()
         {
-            // Borrows the first font found on a text object outside this menu, so the overlay
-            // matches the game's lettering. The root name must stay equal to the one given in
-            // Create, or the menu could pick up its own font. It returns null when no such label
-            // exists.
+            // Borrows the first font found on a text object outside every menu screen, so the
+            // overlay matches the game's lettering and never picks up a menu's own font. It
+            // returns null when no such label exists.
             foreach (TextMeshProUGUI label in Resources.FindObjectsOfTypeAll<TextMeshProUGUI>())
             {
                 if (label != null && label.font != null &&
-                    label.transform.root.name != "FATE Mod Menu")
+                    label.GetComponentInParent<ModMenuScreen>(true) == null)
                 {
                     return label.font;
                 }

@@ -173,7 +173,8 @@ namespace PrisaDex.ModMenu
             }
 
             float offset = 6;
-            int count = 0;
+            // The module list counts the shown settings of every live module.
+            int count = detail ? 0 : ModMenuApi.Registered.Where(m => !m.Disposed).Sum(m => m.Settings.Count(s => !s.Removed));
             if (!detail) offset = BuildModules(offset);
             else offset = BuildSettings(open, offset, ref count);
 
@@ -639,11 +640,11 @@ namespace PrisaDex.ModMenu
 
         private static TMP_FontAsset FindFont()
         {
-            // FindObjectsOfTypeAll also returns inactive objects. The result is null when no text
-            // with a font is found, and is stored in ModMenuTheme.Font before any caption is
-            // built.
+            // FindObjectsOfTypeAll also returns inactive objects. Labels under a menu screen, this
+            // one or an earlier one, are skipped. The result is null when no other text with a
+            // font is found, and is stored in ModMenuTheme.Font before any caption is built.
             foreach (var text in Resources.FindObjectsOfTypeAll<TextMeshProUGUI>())
-                if (text != null && text.font != null && text.transform.root.name != "FATE Mod Menu")
+                if (text != null && text.font != null && text.GetComponentInParent<ModMenuScreen>(true) == null)
                     return text.font;
             return null;
         }

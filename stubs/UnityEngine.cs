@@ -255,6 +255,21 @@ namespace UnityEngine
         {
             return gameObject.GetComponentsInChildren<T>(includeInactive);
         }
+
+        // Looks on this object first, then on each parent up to the root.
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform at = transform; at != null; at = at.parent)
+            {
+                T found = at.gameObject.GetComponent<T>();
+                if (found != null && (includeInactive || at.gameObject.activeInHierarchy))
+                {
+                    return found;
+                }
+            }
+
+            return default;
+        }
     }
 
     public class Behaviour : Component
