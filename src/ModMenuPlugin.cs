@@ -73,6 +73,20 @@ public sealed class ModMenuPlugin : BaseUnityPlugin
             legacyInput = false;
         }
 
+        // F10 is read after the game's per-frame input tick, with or without the pause screen.
+        var inputBroker = AccessTools.TypeByName("Cleverous.Prodigy.Input.InputBroker");
+        var tick = inputBroker == null ? null : AccessTools.Method(inputBroker, "ManagedTick");
+        if (tick != null)
+        {
+            _ = harmony.Patch(
+                tick,
+                postfix: new HarmonyMethod(typeof(ModMenuPlugin), nameof(AfterInputTick)));
+        }
+        else
+        {
+            Log("MOD_MENU_NO_TICK: InputBroker.ManagedTick was not found; F10 will not be read.");
+        }
+
         // PauseUI.OnMenuButton toggles the game's pause screen. A prefix that
         // returns false swallows the click while our page is open.
         pauseType = AccessTools.TypeByName("Tableflip.PauseUI");
@@ -115,20 +129,6 @@ public sealed class ModMenuPlugin : BaseUnityPlugin
             else
             {
                 Log("MOD_MENU_NO_START: PauseUI.Awake and Start were not found; the row is only added when the pause menu opens.");
-            }
-
-            // F10 is read after the game's per-frame input tick.
-            var inputBroker = AccessTools.TypeByName("Cleverous.Prodigy.Input.InputBroker");
-            var tick = inputBroker == null ? null : AccessTools.Method(inputBroker, "ManagedTick");
-            if (tick != null)
-            {
-                _ = harmony.Patch(
-                    tick,
-                    postfix: new HarmonyMethod(typeof(ModMenuPlugin), nameof(AfterInputTick)));
-            }
-            else
-            {
-                Log("MOD_MENU_NO_TICK: InputBroker.ManagedTick was not found; F10 will not be read.");
             }
         }
 
