@@ -12,8 +12,8 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
-    // Persistent calls are the ones wired in the editor: Instantiate copies them and
-    // RemoveAllListeners leaves them. Listeners added at run time are neither copied nor kept.
+    // Persistent calls are the ones wired in the editor: Instantiate copies them. Listeners added
+    // at run time are not copied.
     public class UnityEvent
     {
         private readonly List<UnityAction> persistent = new List<UnityAction>();
@@ -28,11 +28,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call)
         {
             listeners.Add(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
         }
 
         public void Invoke()
