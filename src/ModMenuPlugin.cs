@@ -588,7 +588,7 @@ public sealed class ModMenuPlugin : BaseUnityPlugin
         if (screen != null)
         {
             // screen is cleared first, so BlocksInput and Poll see the page as closed right away.
-            var detached = (Component)screen;
+            var detached = screen;
             screen = null;
             // Destroy takes effect only at the end of the frame; deactivating now hides the page
             // and stops its input in the current frame.

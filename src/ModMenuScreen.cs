@@ -11,8 +11,6 @@ namespace PrisaDex.ModMenu
     // The mod settings screen. Choosing a module presents all of its settings.
     internal sealed class ModMenuScreen : MonoBehaviour
     {
-        public ModMenuScreen() { }
-
         private const float HeadingHeight = 46f;
         private const float HeadingStep = 58f;
         private const float RowHeight = 52f;
