@@ -89,15 +89,15 @@ namespace PrisaDex.ModMenu
             scroll.targetGraphic = thumb.GetComponent<Image>();
             scroll.direction = Scrollbar.Direction.BottomToTop;
 
-            var scRect = area.gameObject.AddComponent<ScrollRect>();
-            scRect.viewport = viewport;
-            scRect.content = rows;
-            scRect.horizontal = false;
-            scRect.vertical = true;
-            scRect.inertia = false;
-            scRect.movementType = ScrollRect.MovementType.Clamped;
-            scRect.verticalScrollbar = scroll;
-            ModMenuScroll.Attach(scRect, rows, viewport, 26.099998f);
+            var scrollRect = area.gameObject.AddComponent<ScrollRect>();
+            scrollRect.viewport = viewport;
+            scrollRect.content = rows;
+            scrollRect.horizontal = false;
+            scrollRect.vertical = true;
+            scrollRect.inertia = false;
+            scrollRect.movementType = ScrollRect.MovementType.Clamped;
+            scrollRect.verticalScrollbar = scroll;
+            ModMenuScroll.Attach(scrollRect, rows, viewport, RowStep * 0.45f);
 
             // Preview pane beside the settings list. Shown only when a module registers a preview.
             previewHost = ModMenuTheme.Box(panel, "Preview", 0.695f, 0.175f, 0.96f, 0.795f, ModMenuTheme.Inset);

@@ -5,24 +5,24 @@ using UnityEngine.UI;
 namespace PrisaDex.ModMenu
 {
     // Takes over the ScrollRect's wheel handling: one notch moves the content
-    // by one row step.
+    // by a fixed step.
     internal sealed class ModMenuScroll : MonoBehaviour, IScrollHandler
     {
         private RectTransform content;
         private RectTransform viewport;
-        private float rowStep;
+        private float notchStep;
 
         /// <summary>
         /// Sensitivity is zeroed so the ScrollRect does not also move the content on the same wheel
         /// event.
         /// </summary>
-        internal static void Attach(ScrollRect scroll, RectTransform content, RectTransform viewport, float rowStep)
+        internal static void Attach(ScrollRect scroll, RectTransform content, RectTransform viewport, float notchStep)
         {
             scroll.scrollSensitivity = 0f; // notches are handled here instead
             ModMenuScroll handler = scroll.gameObject.AddComponent<ModMenuScroll>();
             handler.content = content;
             handler.viewport = viewport;
-            handler.rowStep = rowStep;
+            handler.notchStep = notchStep;
         }
 
         public void OnScroll(PointerEventData eventData)
@@ -45,9 +45,9 @@ namespace PrisaDex.ModMenu
             // Content taller than the viewport can scroll by the difference; shorter content gives
             // zero, so it stays pinned at the top.
             float max = Mathf.Max(0f, content.rect.height - viewport.rect.height);
-            // Moving up the wheel (positive notches) lowers anchoredPosition.y. With a row step of
+            // Moving up the wheel (positive notches) lowers anchoredPosition.y. With a notch step of
             // 40, two notches down (-2) raise y by 80.
-            float target = content.anchoredPosition.y - notches * rowStep;
+            float target = content.anchoredPosition.y - notches * notchStep;
             // The clamp keeps the list from scrolling past either end, and x is kept as it is.
             content.anchoredPosition = new Vector2(content.anchoredPosition.x, Mathf.Clamp(target, 0f, max));
         }
