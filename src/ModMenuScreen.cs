@@ -217,8 +217,8 @@ namespace PrisaDex.ModMenu
             {
                 var target = module;
                 int configured = module.Settings.Count(s => !s.Removed);
-                var row = Row(offset, 50);
-                offset += 56;
+                var row = Row(offset, ModuleRowHeight);
+                offset += ModuleRowStep;
                 order.Add(RowButton(row, module.Name, configured + (configured == 1 ? " setting" : " settings"),
                                     () => { open = target; resetScroll = true; Invalidate(); BuildRows(); }));
             }
@@ -238,7 +238,7 @@ namespace PrisaDex.ModMenu
                 var header = Row(offset, HeadingHeight);
                 // The heading is 46 high but advances 58, leaving a 12 gap before the first row of
                 // the category.
-                offset += RowStep;
+                offset += HeadingStep;
                 var band = header.gameObject.AddComponent<Image>();
                 band.color = ModMenuTheme.Header;
                 band.raycastTarget = false;
@@ -269,8 +269,8 @@ namespace PrisaDex.ModMenu
                     if (setting is ModColor colorSetting)
                     {
                         var target = colorSetting;
-                        var colorRow = Row(offset, 52);
-                        offset += 58;
+                        var colorRow = Row(offset, RowHeight);
+                        offset += RowStep;
                         ModMenuTheme.Caption(colorRow, target.Label, 0.02f, 0, 0.4f, 1, 16, ModMenuTheme.Text);
 
                         var swatch = ModMenuTheme.Box(colorRow, "Swatch", 0.42f, 0.22f, 0.50f, 0.78f, target.Value);
@@ -294,8 +294,8 @@ namespace PrisaDex.ModMenu
                         for (int ch = 0; ch < 3; ch++)
                         {
                             int index = ch;
-                            var sliderRow = Row(offset, 52);
-                            offset += 58;
+                            var sliderRow = Row(offset, RowHeight);
+                            offset += RowStep;
                             SliderRow(sliderRow, ChannelName(index),
                                       () => target.Channel(index),
                                       p => target.SetChannel(index, p),
@@ -308,7 +308,7 @@ namespace PrisaDex.ModMenu
                     if (setting is ModTrack track)
                     {
                         var trackRow = Row(offset, RowHeight);
-                        offset += 58;
+                        offset += RowStep;
                         // The icon shape is fixed at build time, but the click reads IsPlaying
                         // live, so it does the right thing even before the rebuild.
                         bool playing = track.IsPlaying;
@@ -338,8 +338,8 @@ namespace PrisaDex.ModMenu
                         continue;
                     }
 
-                    var row = Row(offset, 52);
-                    offset += 58;
+                    var row = Row(offset, RowHeight);
+                    offset += RowStep;
 
                     if (setting is ModToggle toggle)
                     {
@@ -504,8 +504,8 @@ namespace PrisaDex.ModMenu
 
             // The arrow buttons give keyboard and gamepad a way to change the value without
             // dragging.
-            order.Add(ModMenuTheme.Control(row, "<", 0f, 0.14f, 0.075f, 0.86f, () => { nudge(-1); Invalidate(); }));
-            order.Add(ModMenuTheme.Control(row, ">", 0.925f, 0.14f, 1f, 0.86f, () => { nudge(1); Invalidate(); }));
+            order.Add(ModMenuTheme.Control(row, "<", 0f, 0.14f, Gutter, 0.86f, () => { nudge(-1); Invalidate(); }));
+            order.Add(ModMenuTheme.Control(row, ">", 1f - Gutter, 0.14f, 1f, 0.86f, () => { nudge(1); Invalidate(); }));
         }
 
         // Compact accessory button (arrow glyph) that shares a row without crowding the label.
