@@ -233,7 +233,6 @@ namespace UnityEngine.UI
     {
         public enum Mode
         {
-            None = 0,
             Automatic = 3,
             Explicit = 4,
         }
@@ -304,8 +303,6 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted = 0,
-            Elastic = 1,
             Clamped = 2,
         }
 
